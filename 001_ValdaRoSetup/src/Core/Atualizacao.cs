@@ -150,6 +150,8 @@ namespace ValdaRo.Setup.Core
             }
             finally
             {
+                // Depois de uma falha na cópia nada mais copia: a tela de erro pode fechar
+                _tela.PodeFechar = true;
                 _rodando = false;
             }
         }
