@@ -53,10 +53,6 @@ def preparar_certificado():
     return contexto
 
 
-def data_json(ms):
-    return "/Date(%d)/" % ms
-
-
 class Manipulador(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -123,7 +119,7 @@ def mudados(pasta, desde_ms):
                 "Id": len(lista) + 1,
                 "Path": "" if relativo == "." else relativo.replace("/", "\\"),
                 "Nome": nome[:-4] if nome.endswith(".zip") else nome,
-                "DataModificacao": data_json(ms),
+                "DataModificacao": "/Date(%d)/" % ms,
             })
     return lista
 

@@ -3,7 +3,6 @@
  * code, and the refused close while files are copied.
  */
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;

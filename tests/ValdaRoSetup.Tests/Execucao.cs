@@ -21,10 +21,22 @@ namespace ValdaRo.Setup.Testes
         // Uma thread de janela só para o processo todo: o Windows Forms do Mono
         // prende o seu contexto de sincronização à primeira thread que abriu janela
         private static readonly BlockingCollection<Action> Fila = new BlockingCollection<Action>();
-        private static readonly Thread ThreadDaTela = IniciarThreadDaTela();
 
         private readonly ManualResetEventSlim _fim = new ManualResetEventSlim();
         private int _codigoSaida = -1;
+
+        static Execucao()
+        {
+            var thread = new Thread(() =>
+            {
+                foreach (var acao in Fila.GetConsumingEnumerable())
+                {
+                    acao();
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
 
         public Execucao(params string[] argumentos)
         {
@@ -88,20 +100,6 @@ namespace ValdaRo.Setup.Testes
                 }
                 Assert.True(DateTime.Now < limite, "esperou " + segundos + " s em vao");
             }
-        }
-
-        private static Thread IniciarThreadDaTela()
-        {
-            var thread = new Thread(() =>
-            {
-                foreach (var acao in Fila.GetConsumingEnumerable())
-                {
-                    acao();
-                }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return thread;
         }
 
         private static IEnumerable<Control> Visiveis(Control pai)
