@@ -11,7 +11,6 @@ namespace System.Windows.Automation
     {
         public static readonly AutomationProperty NameProperty = new AutomationProperty("AutomationElementIdentifiers.NameProperty");
 
-        private readonly List<AutomationElement> _filhos = new List<AutomationElement>();
         private readonly string _nome;
 
         private AutomationElement(string nome)
@@ -59,21 +58,12 @@ namespace System.Windows.Automation
             return propriedade == NameProperty ? _nome : null;
         }
 
+        // Sem janelas à vista, não há filhos: a busca só pode achar o próprio elemento
         private IEnumerable<AutomationElement> Procurar(TreeScope escopo, Condition condicao)
         {
             if ((escopo & TreeScope.Element) != 0 && condicao.Atende(this))
             {
                 yield return this;
-            }
-
-            // Abaixo de um filho, só os descendentes continuam a busca
-            var abaixo = (escopo & TreeScope.Descendants) != 0 ? TreeScope.Element | TreeScope.Descendants : TreeScope.Element;
-            if ((escopo & (TreeScope.Children | TreeScope.Descendants)) != 0)
-            {
-                foreach (var achado in _filhos.SelectMany(filho => filho.Procurar(abaixo, condicao)))
-                {
-                    yield return achado;
-                }
             }
         }
 

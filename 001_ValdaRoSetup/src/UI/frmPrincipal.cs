@@ -106,13 +106,8 @@ namespace ValdaRo.Setup.UI
 
         public void Concluir(string mensagem)
         {
-            NaTela(() =>
-            {
-                _etapa.Text = mensagem;
-                _detalhe.Text = "";
-                _barra.Style = ProgressBarStyle.Continuous;
-                _barra.Value = 100;
-            });
+            DefinirEtapa(mensagem);
+            DefinirProgresso(100);
         }
 
         // null esconde o aviso
