@@ -241,6 +241,8 @@ namespace ValdaRo.Setup.Core
             {
                 _tela.MostrarPermissao(null);
                 _tela.FicarNaFrente(false);
+                // Sem o pedido (falha antes dele), quem espera segue sem ele
+                _pedidoRespondido.TrySetResult(false);
             }
         }
 
@@ -748,9 +750,9 @@ namespace ValdaRo.Setup.Core
                     }
                 };
 
-                // Com a permissão do comeco dada, espera ela passar antes de
-                // pedir o que falta
-                if (_permissaoNoComeco)
+                // Com a permissão do comeco dada, ou ainda por pedir no fundo,
+                // espera ela passar antes de pedir o que falta
+                if (_permissaoNoComeco || _componentesNoComeco.Count > 0)
                 {
                     EsperarComponentes(aoComecar);
                 }
