@@ -33,6 +33,7 @@ namespace System.Windows.Automation
             return new AutomationElementCollection(Procurar(escopo, condicao).ToList());
         }
 
+        // The framework's type declares these, so DorraNix.exe calls them by name (janela == null)
         public static bool operator ==(AutomationElement a, AutomationElement b)
         {
             return ReferenceEquals(a, b);
