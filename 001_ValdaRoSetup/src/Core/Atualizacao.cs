@@ -419,8 +419,8 @@ namespace ValdaRo.Setup.Core
 
             // O que vale é o arquivo mais velho entre os que ainda baixam
             long bytes = 0;
-            var baixando = new string[4];
-            var desde = new int[4];
+            var baixando = new string[DownloadsJuntos];
+            var desde = new int[DownloadsJuntos];
             var relogio = Stopwatch.StartNew();
 
             void Mostrar()
@@ -430,7 +430,7 @@ namespace ValdaRo.Setup.Core
 
                 string arquivo = null;
                 var desdeMenor = int.MaxValue;
-                for (var vaga = 0; vaga < 4; vaga++)
+                for (var vaga = 0; vaga < DownloadsJuntos; vaga++)
                 {
                     var nome = Volatile.Read(ref baixando[vaga]);
                     var desdeVaga = Volatile.Read(ref desde[vaga]);
@@ -696,7 +696,7 @@ namespace ValdaRo.Setup.Core
                     File.Copy(origem, destino, true);
                     return;
                 }
-                catch (IOException ex) when (tentativa < 3)
+                catch (IOException ex) when (tentativa < Tentativas)
                 {
                     Log.Alerta($"{Path.GetFileName(destino)} em uso, tentativa {tentativa} ({ex.Message})");
                     Thread.Sleep(1000);
