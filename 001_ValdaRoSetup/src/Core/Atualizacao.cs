@@ -577,9 +577,9 @@ namespace ValdaRo.Setup.Core
             // começa "C:\ab")
             var raiz = Path.GetFullPath(pasta + Path.DirectorySeparatorChar);
 
-            using (var morta = ZipFile.OpenRead(zip))
+            using (var pacote = ZipFile.OpenRead(zip))
             {
-                foreach (var entrada in morta.Entries)
+                foreach (var entrada in pacote.Entries)
                 {
                     var destino = Path.GetFullPath(Path.Combine(pasta, entrada.FullName));
                     if (!destino.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
