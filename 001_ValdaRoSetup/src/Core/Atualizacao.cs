@@ -856,8 +856,7 @@ namespace ValdaRo.Setup.Core
         private ProcessStartInfo MontarPedido(List<string[]> componentes, bool abrirAcesso)
         {
             ProcessStartInfo pedido;
-            var temAcesso = abrirAcesso;
-            if (componentes.Count == 1 && !temAcesso)
+            if (componentes.Count == 1 && !abrirAcesso)
             {
                 pedido = new ProcessStartInfo(@"C:\ValdaRo\CFCB\" + componentes[0][0], componentes[0][1]);
             }
@@ -867,7 +866,7 @@ namespace ValdaRo.Setup.Core
                     .Select(p => $"start \"\" /wait C:\\ValdaRo\\CFCB\\{p[0]} {p[1]}")
                     .ToList();
 
-                if (temAcesso)
+                if (abrirAcesso)
                 {
                     comandos.Insert(0, $"start \"\" /d {Path.GetDirectoryName(AcessoExe)} /min {AcessoExe}");
                 }
